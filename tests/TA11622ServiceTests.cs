@@ -53,7 +53,7 @@ public class TA11622ServiceTests : IDisposable {
     Assert.True(_hotWater.GetMachineState(1, out MachineState state));
     Assert.True(_hotWater.GetMachineFault(1, out MachineFault fault));
     Assert.True(_hotWater.GetVersion(1, out Int32 version));
-    var expected = (WorkStatus.故障停機, MachineState.水泵開 | MachineState.發熱絲開, MachineFault.NTC開路 | MachineFault.缺水, (Int32)_unit.Registers[0x09]);
+    (WorkStatus, MachineState, MachineFault, Int32) expected = (WorkStatus.故障停機, MachineState.水泵開 | MachineState.發熱絲開, MachineFault.NTC開路 | MachineFault.缺水, (Int32)_unit.Registers[0x09]);
     Assert.Equal(expected, (status, state, fault, version));
     Assert.Equal(expected, (_hotWater.WorkStatusValue[1], _hotWater.MachineStateValue[1], _hotWater.MachineFaultValue[1], _hotWater.VersionValue[1]));
   }
