@@ -90,7 +90,7 @@ public class TA11622Service : ModBus_RTUService {
         Device!.SendAndGetResponse(msg);
         // The caller-supplied name labels the exchange, so each public getter passes its own name
         // explicitly.
-        SetMsg(siteId, name!, msg);
+        SetMsg(siteId, name, msg);
         return msg.IsSuccess;
       } catch (Exception err) { _logger!.LogError(err, err.Message); }
     }
@@ -107,7 +107,7 @@ public class TA11622Service : ModBus_RTUService {
         msg.WriteUInt16((UInt16)addr);
         msg.WriteUInt16((UInt16)value);
         Device!.SendAndGetResponse(msg);
-        SetMsg(siteId, name!, msg);
+        SetMsg(siteId, name, msg);
         return msg.IsSuccess;
       } catch (Exception err) { _logger!.LogError(err, err.Message); }
     }
