@@ -13,6 +13,7 @@ namespace Leader.Services;
 public abstract class ModBus_RTUService {
   private readonly IConfiguration _config;
   protected readonly ILogger? _logger;
+  private readonly Int32? _defaultBaudRate;
 
   public abstract String ConfigSectionName { get; }
 
@@ -25,14 +26,14 @@ public abstract class ModBus_RTUService {
   protected ModBus_RTUService(IServiceProvider service) {
     _config = service.GetRequiredService<IConfiguration>();
     _logger = service.GetService<ILoggerFactory>()?.CreateLogger(GetType());
+    _defaultBaudRate = GetType().GetProperty(nameof(BaudRate))!.GetCustomAttribute<DefaultValueAttribute>()?.Value as Int32?;
   }
 
   /// <summary>Reads the settings and (re)opens the port when PortName or BaudRate changed; logs, never throws</summary>
   protected void ConfigChange() {
     IConfigurationSection section = _config.GetSection(ConfigSectionName);
     String? portName = section["PortName"];
-    Object? baudRate = GetType().GetProperty(nameof(BaudRate))!.GetCustomAttribute<DefaultValueAttribute>()?.Value;
-    BaudRate = Int32.TryParse(section["BaudRate"], out Int32 value) ? value : baudRate as Int32? ?? BaudRate;
+    BaudRate = Int32.TryParse(section["BaudRate"], out Int32 value) ? value : _defaultBaudRate ?? BaudRate;
     if (Device != null && Device.PortName == portName && Device.BaudRate == BaudRate) { return; }
     Device?.Dispose();
     Device = null;
